@@ -1,0 +1,183 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows;
+using System.Xml;
+
+namespace Bririvia.TM5
+{
+    class TM5Settings
+    {
+        static TM5Settings s_current = null;
+
+        /// <summary>
+        /// Defaults that stay in effect when no file exists or an element is absent.
+        /// </summary>
+        private TM5Settings()
+        {
+            this.TM5CalibrationType = 0;
+            this.TM5CalibrationPoints = 1;
+            this.TM5UseEye = 2;
+
+            this.TM5CalibrationStartMode = 2;
+            this.TM5CalibrationPointMoveSpeed = 1.0;
+            this.TM5CalibrationPointColor = "#FF5CFF00";
+            this.TM5CalibrationMargin = new Thickness(1);
+        }
+        public static TM5Settings Current
+        {
+            get
+            {
+                // Lazily created on first access and loaded once; this is not guarded against
+                // concurrent first calls.
+                if (s_current == null)
+                {
+                    s_current = new TM5Settings();
+                    s_current.Load();
+                }
+                return s_current;
+            }
+        }
+
+        public byte TM5CalibrationType { get; set; }
+        public byte TM5CalibrationPoints { get; set; }
+        public byte TM5UseEye { get; set; }
+
+        public byte TM5CalibrationStartMode { get; set; }
+        public double TM5CalibrationPointMoveSpeed { get; set; }
+        public string TM5CalibrationPointColor { get; set; }
+        public Thickness TM5CalibrationMargin { get; set; }
+
+        public void Save()
+        {
+
+            try
+            {
+                XmlDocument doc = new XmlDocument();
+
+                XmlElement appEle = doc.CreateElement("TM5Settings");
+                doc.AppendChild(appEle);
+
+                foreach (PropertyInfo prop in this.GetType().GetProperties())
+                {
+                    // Current has no setter, so this skips it; only the settable values are
+                    // written.
+                    if (!prop.CanWrite) continue;
+                    appEle.AppendChild(CreateSettingPropertyElement(prop, doc));
+                }
+
+
+
+                string saveFile = GetSaveFilePath();
+                string folder = Path.GetDirectoryName(saveFile);
+
+                // doc.Save fails if the folder does not exist yet, as on the first run.
+                if (!Directory.Exists(folder))
+                {
+                    Directory.CreateDirectory(folder);
+                }
+
+                doc.Save(saveFile);
+                ApplicationTraceSource.TraceEvent(System.Diagnostics.TraceEventType.Information, 0, "SettingSaved");
+
+                ApplicationTraceSource.TraceEvent(System.Diagnostics.TraceEventType.Warning, 0, "SettingSaved2");
+            }
+            catch (Exception ex)
+            {
+                ApplicationTraceSource.TraceEvent(System.Diagnostics.TraceEventType.Error, 0, ex.ToString());
+            }
+
+        }
+
+        public XmlElement CreateSettingPropertyElement(PropertyInfo property, XmlDocument doc)
+        {
+            XmlElement element = doc.CreateElement(property.Name);
+
+            // Save writes each value with ToString and Load parses it back, so each writable type
+            // here must round-trip through its string form. A null TM5CalibrationPointColor would
+            // throw here and Save would log it as an error.
+            element.InnerText = property.GetValue(this).ToString();
+
+            return element;
+
+        }
+
+        public void Load()
+        {
+
+
+            string path = GetSaveFilePath();
+            if (File.Exists(path))
+            {
+                XmlDocument doc = new XmlDocument();
+                doc.Load(path);
+
+
+
+                PropertyInfo[] properties = this.GetType().GetProperties();
+
+                foreach (var no in doc.DocumentElement.ChildNodes)
+                {
+                    if (no is XmlElement)
+                    {
+                        XmlElement element = (XmlElement)no;
+                        // Element names are matched case-sensitively against property names, so
+                        // renaming a property leaves its saved value unread and the default stays.
+                        PropertyInfo prop = properties.FirstOrDefault(item => string.Compare(item.Name, element.Name) == 0);
+                        if (prop != null)
+                        {
+                            // Any property type not handled below, such as the string colour, is
+                            // assigned the raw text unchanged.
+                            object value = element.InnerText;
+                            if (prop.PropertyType == typeof(byte))
+                            {
+                                // Parsing uses the current culture, as does ToString in Save; a
+                                // file written under one decimal separator may fail to parse under
+                                // another, and Load does not catch that exception.
+                                value = byte.Parse(element.InnerText);
+                            }
+                            else if (prop.PropertyType == typeof(double))
+                            {
+                                value = double.Parse(element.InnerText);
+                            }
+                            else if (prop.PropertyType == typeof(Thickness))
+                            {
+                                ThicknessConverter c = new ThicknessConverter();
+                                // ThicknessConverter reads back the comma-separated text that
+                                // Thickness.ToString produced in Save.
+                                value = c.ConvertFromString(element.InnerText);
+                            }
+                            prop.SetValue(this, value);
+                        }
+                    }
+                }
+            }
+        }
+
+        static string GetSaveFilePath()
+        {
+            return  Path.Combine(GetFolderPath(),  "Settings.xml");
+        }
+
+        public static string GetFolderPath()
+        {
+            string path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            // The company and product names, when present, become nested folders under local
+            // application data, giving a per-user path.
+            var attr = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyCompanyAttribute), false);
+            if (attr != null && attr.Length > 0)
+            {
+                path = Path.Combine(path, (attr[0] as AssemblyCompanyAttribute).Company);
+            }
+
+            var attr2 = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyProductAttribute), false);
+            if (attr2 != null && attr2.Length > 0)
+            {
+                path = Path.Combine(path, (attr2[0] as AssemblyProductAttribute).Product);
+            }
+
+            return path;
+        }
+    }
+}
