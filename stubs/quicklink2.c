@@ -141,7 +141,6 @@ static bool s_started = false;
 static int s_eyesToUse = QL_DEVICE_EYES_TO_USE_LEFT_OR_RIGHT;
 static QLXYPairFloat s_bias[2];
 static ULONGLONG s_lastFrameTime = 0;
-static long s_frameNumber = 0;
 static unsigned char s_pixels[IMAGE_WIDTH * IMAGE_HEIGHT];
 /* Where the pupils are drawn: the camera sees the face mirrored, so the left eye is on the right. */
 static const QLXYPairFloat s_pupils[2] = { { 104, 60 }, { 56, 60 } };
@@ -369,7 +368,6 @@ QLAPI QLDevice_GetFrame(int device, int waitTime, QLFrameData *frame)
     QLEyeData *eyes[2] = { &frame->LeftEye, &frame->RightEye };
     for (int eye = 0; eye < 2; eye++) {
         QLEyeData *data = eyes[eye];
-        data->PupilDiameter = 10;
         data->Pupil = s_pupils[eye];
         data->Glint0 = Offset(s_pupils[eye], -3, -2);
         data->Glint1 = Offset(s_pupils[eye], 3, -2);
@@ -382,10 +380,6 @@ QLAPI QLDevice_GetFrame(int device, int waitTime, QLFrameData *frame)
     frame->ImageData.Width = IMAGE_WIDTH;
     frame->ImageData.Height = IMAGE_HEIGHT;
     frame->ImageData.Timestamp = (double)s_lastFrameTime;
-    frame->ImageData.FrameNumber = ++s_frameNumber;
-    frame->ImageData.ROI.width = IMAGE_WIDTH;
-    frame->ImageData.ROI.height = IMAGE_HEIGHT;
-    frame->ImageData.ScaleFactor = 1;
 
     QLXYPairFloat gaze[2];
     GetGaze(gaze);
@@ -396,14 +390,10 @@ QLAPI QLDevice_GetFrame(int device, int waitTime, QLFrameData *frame)
         }
     }
     QLXYPairFloat weighted;
-    int found = GetWeightedGaze(gaze, &weighted);
-    frame->WeightedGazePoint.Valid = found > 0;
+    frame->WeightedGazePoint.Valid = GetWeightedGaze(gaze, &weighted) > 0;
     frame->WeightedGazePoint.x = weighted.x;
     frame->WeightedGazePoint.y = weighted.y;
-    frame->WeightedGazePoint.LeftWeight = frame->LeftEye.Found ? 1.0f / found : 0;
-    frame->WeightedGazePoint.RightWeight = frame->RightEye.Found ? 1.0f / found : 0;
     frame->Distance = 60;
-    frame->DeviceId = DEVICE_ID;
     return QL_ERROR_OK;
 }
 
