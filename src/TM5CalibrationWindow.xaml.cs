@@ -1653,10 +1653,10 @@ namespace Bririvia.TM5 {
 						// 入力を待つ
 						Thread.Sleep(200);
 
-						int focusedTargetID = 0;
+						int focusedTargetID = -1;
 						error = TM5Imports.QLCalibration_DetectFocusedTarget(calibrationID, userDrivenTargetIdArray, userDrivenTargetIdArray.Length, 200, ref focusedTargetID);
-						// An internal error from focus detection is not treated as fatal, and the
-						// loop simply polls again after the next sleep.
+						// An internal error from focus detection is not treated as fatal: the ID
+						// stays -1 and the loop simply polls again after the next sleep.
 						if(error != TM5Imports.QLError.QL_ERROR_OK && error != TM5Imports.QLError.QL_ERROR_INTERNAL_ERROR) {
 							errorDescription = $"QLCalibration_DetectFocusedTarget[{error.ToString()}]";
 							ApplicationTraceSource.TraceEvent(TraceEventType.Error, 0, errorDescription);

@@ -1,8 +1,10 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows;
+using System.Windows.Media;
 using System.Xml;
 
 namespace Bririvia.TM5
@@ -12,7 +14,7 @@ namespace Bririvia.TM5
         static TM5Settings s_current = null;
 
         /// <summary>
-        /// Defaults that stay in effect when no file exists or an element is absent.
+        /// Defaults that stay in effect when no file exists or an element is absent or unreadable.
         /// </summary>
         private TM5Settings()
         {
@@ -94,10 +96,11 @@ namespace Bririvia.TM5
         {
             XmlElement element = doc.CreateElement(property.Name);
 
-            // Save writes each value with ToString and Load parses it back, so each writable type
-            // here must round-trip through its string form. A null TM5CalibrationPointColor would
-            // throw here and Save would log it as an error.
-            element.InnerText = property.GetValue(this).ToString();
+            // Save writes each value in the invariant culture and Load parses it back, so each
+            // writable type here must round-trip through its string form. A null
+            // TM5CalibrationPointColor would throw here and Save would log it as an error.
+            object value = property.GetValue(this);
+            element.InnerText = value is IFormattable formattable ? formattable.ToString(null, CultureInfo.InvariantCulture) : value.ToString();
 
             return element;
 
@@ -106,52 +109,65 @@ namespace Bririvia.TM5
         public void Load()
         {
 
-
-            string path = GetSaveFilePath();
-            if (File.Exists(path))
+            try
             {
-                XmlDocument doc = new XmlDocument();
-                doc.Load(path);
-
-
-
-                PropertyInfo[] properties = this.GetType().GetProperties();
-
-                foreach (var no in doc.DocumentElement.ChildNodes)
+                string path = GetSaveFilePath();
+                if (File.Exists(path))
                 {
-                    if (no is XmlElement)
+                    XmlDocument doc = new XmlDocument();
+                    doc.Load(path);
+
+
+
+                    PropertyInfo[] properties = this.GetType().GetProperties();
+
+                    foreach (var no in doc.DocumentElement.ChildNodes)
                     {
-                        XmlElement element = (XmlElement)no;
-                        // Element names are matched case-sensitively against property names, so
-                        // renaming a property leaves its saved value unread and the default stays.
-                        PropertyInfo prop = properties.FirstOrDefault(item => string.Compare(item.Name, element.Name) == 0);
-                        if (prop != null)
+                        if (no is XmlElement)
                         {
-                            // Any property type not handled below, such as the string colour, is
-                            // assigned the raw text unchanged.
-                            object value = element.InnerText;
-                            if (prop.PropertyType == typeof(byte))
+                            XmlElement element = (XmlElement)no;
+                            // Element names are matched case-sensitively against property names, so
+                            // renaming a property leaves its saved value unread and the default stays.
+                            PropertyInfo prop = properties.FirstOrDefault(item => string.Compare(item.Name, element.Name) == 0);
+                            if (prop != null)
                             {
-                                // Parsing uses the current culture, as does ToString in Save; a
-                                // file written under one decimal separator may fail to parse under
-                                // another, and Load does not catch that exception.
-                                value = byte.Parse(element.InnerText);
+                                // Any property type not handled below is assigned the raw text
+                                // unchanged.
+                                object value = element.InnerText;
+                                if (prop.PropertyType == typeof(byte))
+                                {
+                                    // A value that fails to parse ends Load in the catch below,
+                                    // so it and the values after it in the file keep their
+                                    // defaults.
+                                    value = byte.Parse(element.InnerText);
+                                }
+                                else if (prop.PropertyType == typeof(double))
+                                {
+                                    // Read in the invariant culture that Save writes it in.
+                                    value = double.Parse(element.InnerText, NumberStyles.Float, CultureInfo.InvariantCulture);
+                                }
+                                else if (prop.PropertyType == typeof(Thickness))
+                                {
+                                    ThicknessConverter c = new ThicknessConverter();
+                                    // ThicknessConverter reads back the invariant comma-separated
+                                    // text that Thickness.ToString produced in Save.
+                                    value = c.ConvertFromInvariantString(element.InnerText);
+                                }
+                                else if (prop.PropertyType == typeof(string))
+                                {
+                                    // The string colour is converted by the calibration window;
+                                    // text that it can't read ends Load here as above.
+                                    ColorConverter.ConvertFromString(element.InnerText);
+                                }
+                                prop.SetValue(this, value);
                             }
-                            else if (prop.PropertyType == typeof(double))
-                            {
-                                value = double.Parse(element.InnerText);
-                            }
-                            else if (prop.PropertyType == typeof(Thickness))
-                            {
-                                ThicknessConverter c = new ThicknessConverter();
-                                // ThicknessConverter reads back the comma-separated text that
-                                // Thickness.ToString produced in Save.
-                                value = c.ConvertFromString(element.InnerText);
-                            }
-                            prop.SetValue(this, value);
                         }
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                ApplicationTraceSource.TraceEvent(System.Diagnostics.TraceEventType.Error, 0, ex.ToString());
             }
         }
 
