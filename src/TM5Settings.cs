@@ -131,8 +131,8 @@ namespace Bririvia.TM5
                             PropertyInfo prop = properties.FirstOrDefault(item => string.Compare(item.Name, element.Name) == 0);
                             if (prop != null)
                             {
-                                // Any property type not handled below is assigned the raw text
-                                // unchanged.
+                                // Any property type not converted below, such as the string colour, is
+                                // assigned the raw text unchanged.
                                 object value = element.InnerText;
                                 if (prop.PropertyType == typeof(byte))
                                 {
