@@ -248,7 +248,7 @@ namespace Bririvia.TM5
                 // The count is passed by ref: it goes in as the array capacity and is read back as
                 // the number of devices found.
                 var error = QLDevice_Enumerate(ref deviceArrayCount, deviceArray);
-                if (error != QLError.QL_ERROR_NO_ERROR)
+                if (error != QLError.QL_ERROR_OK)
                 {
                     ApplicationTraceSource.TraceEvent(TraceEventType.Warning, 0,
                         "QLDevice_Enumerate[" + error.ToString() + "]");
@@ -272,36 +272,36 @@ namespace Bririvia.TM5
                 QLSettings_Create(0, ref settingID);
                 m_settingID = settingID;
 
-                if (QLDevice_IsSettingSupported(m_deviceID, "DeviceDownsampleScaleFactor") == QLError.QL_ERROR_NO_ERROR)
+                if (QLDevice_IsSettingSupported(m_deviceID, "DeviceDownsampleScaleFactor") == QLError.QL_ERROR_OK)
                 {
                     QLSettings_SetValueInt32(settingID, "DeviceDownsampleScaleFactor", 3);
                 }
 
-                if (QLDevice_IsSettingSupported(m_deviceID, "DeviceCalibrateEnabled") == QLError.QL_ERROR_NO_ERROR)
+                if (QLDevice_IsSettingSupported(m_deviceID, "DeviceCalibrateEnabled") == QLError.QL_ERROR_OK)
                 {
                     QLSettings_SetValueBool(settingID, "DeviceCalibrateEnabled", true);
                 }
 
-                if (QLDevice_IsSettingSupported(m_deviceID, "DeviceGazePointFilterMode") == QLError.QL_ERROR_NO_ERROR)
+                if (QLDevice_IsSettingSupported(m_deviceID, "DeviceGazePointFilterMode") == QLError.QL_ERROR_OK)
                 {
                     QLSettings_SetValueInt32(settingID, "DeviceGazePointFilterMode", 0);
                 }
 
-                if (QLDevice_IsSettingSupported(m_deviceID, "DeviceImageProcessingEyesToUse") == QLError.QL_ERROR_NO_ERROR)
+                if (QLDevice_IsSettingSupported(m_deviceID, "DeviceImageProcessingEyesToUse") == QLError.QL_ERROR_OK)
                 {
                     QLSettings_SetValueInt32(settingID, "DeviceImageProcessingEyesToUse", (int) TM5Settings.Current.TM5UseEye);
                 }
 
                 // Import failures are only logged and the connection continues.
                 error = QLDevice_ImportSettings(m_deviceID, settingID);
-                if (error != QLError.QL_ERROR_NO_ERROR)
+                if (error != QLError.QL_ERROR_OK)
                 {
                     ApplicationTraceSource.TraceEvent(TraceEventType.Warning, 0,
                         "QLDevice_ImportSettings[" + error.ToString() + "]");
                 }
 
                 error = QLAPI_ImportSettings(settingID);
-                if (error != QLError.QL_ERROR_NO_ERROR)
+                if (error != QLError.QL_ERROR_OK)
                 {
                     ApplicationTraceSource.TraceEvent(TraceEventType.Warning, 0,
                         "QLAPI_ImportSettings[" + error.ToString() + "]");
@@ -309,7 +309,7 @@ namespace Bririvia.TM5
 
                 // Unlike the settings imports above, a failure here ends the connection attempt.
                 error = QLDevice_SetPassword(m_deviceID, string.Empty);
-                if (error != QLError.QL_ERROR_NO_ERROR)
+                if (error != QLError.QL_ERROR_OK)
                 {
                     ApplicationTraceSource.TraceEvent(TraceEventType.Warning, 0,
                         "QLDevice_SetPassword[" + error.ToString() + "]");
@@ -320,7 +320,7 @@ namespace Bririvia.TM5
                 // Use the saved calibration file first. Any failure, including a missing file,
                 // falls back to the device's last calibration. The result of the fallback is
                 // overwritten below and does not decide the connection.
-                if (LoadAndApplyCalibrationData() != QLError.QL_ERROR_NO_ERROR)
+                if (LoadAndApplyCalibrationData() != QLError.QL_ERROR_OK)
                 {
                     error = QLDevice_ApplyLastCalibration(m_deviceID);
                 }
@@ -328,7 +328,7 @@ namespace Bririvia.TM5
                 // After the password step, only a start failure decides whether the connection is
                 // reported as failed.
                 error = QLDevice_Start(m_deviceID);
-                if (error!=QLError.QL_ERROR_NO_ERROR)
+                if (error!=QLError.QL_ERROR_OK)
                 {
                     this.OnReportConnectionResult(ConnectionStates.NotConnected);
                     return;
@@ -376,7 +376,7 @@ namespace Bririvia.TM5
                     int deviceArrayCount = 100;
                     var deviceArray = new int[deviceArrayCount];
                     var error = QLDevice_Enumerate(ref deviceArrayCount, deviceArray);
-                    if (error != QLError.QL_ERROR_NO_ERROR)
+                    if (error != QLError.QL_ERROR_OK)
                     {
                         ApplicationTraceSource.TraceEvent(TraceEventType.Warning, 0,
                             "QLDevice_Enumerate[" + error.ToString() + "]");
@@ -412,7 +412,7 @@ namespace Bririvia.TM5
                 // Clear the flag before starting, because Deactivate leaves it at 1 and a new loop
                 // would otherwise exit at once.
                 Thread.VolatileWrite(ref m_stopGetGazeFrameThread, 0);
-                m_getGazeFrameThread = new Thread(this.GatFrameThreadProc);
+                m_getGazeFrameThread = new Thread(this.GetGazeFrameThreadProc);
                 // Pass the device ID as the start argument so the loop keeps the ID that was
                 // current when it started.
                 m_getGazeFrameThread.Start(m_deviceID);
@@ -440,7 +440,7 @@ namespace Bririvia.TM5
         /// フレーム取得スレッドのスレッドプロック
         /// </summary>
         /// <param name="obj">スレッド開始引数</param>
-        private void GatFrameThreadProc(object obj)
+        private void GetGazeFrameThreadProc(object obj)
         {
             var device = (int)obj;
 
@@ -482,13 +482,13 @@ namespace Bririvia.TM5
                 {
                     var frameData = new QLFrameData();
                     var result = QLDevice_GetFrame(device, 500, ref frameData);
-                    if (result == QLError.QL_ERROR_NO_ERROR)
+                    if (result == QLError.QL_ERROR_OK)
                     {
                         // While the calibration window is open, frames go only to the window, and
                         // ReportEyeData is not raised.
                         if (Thread.VolatileRead(ref m_positionChecking) == 0)
                         {
-                            Nullable<Point> convertedPoint = null;
+                            Point? convertedPoint = null;
                             if (frameData.WeightedGazePoint.Valid)
                             {
                                 // The gaze point is treated as a percentage of the screen. For
@@ -567,10 +567,10 @@ namespace Bririvia.TM5
                 // back.
                 var calibrationID = (m_calibrationID != null) ? m_calibrationID.Value : 0;
                 error = QLCalibration_Load(m_calibrationDataFilePath, ref calibrationID);
-                if (error == QLError.QL_ERROR_NO_ERROR)
+                if (error == QLError.QL_ERROR_OK)
                 {
                     error = QLDevice_ApplyCalibration(m_deviceID, calibrationID);
-                    if (error == QLError.QL_ERROR_NO_ERROR)
+                    if (error == QLError.QL_ERROR_OK)
                     {
                         // Store the ID only after it has been applied. CanOnePointCalibrate
                         // depends on this field.
@@ -598,7 +598,7 @@ namespace Bririvia.TM5
         internal void SaveCalibrationData(int calibrationID)
         {
             var error = QLCalibration_Save(m_calibrationDataFilePath, calibrationID);
-            if (error != QLError.QL_ERROR_NO_ERROR)
+            if (error != QLError.QL_ERROR_OK)
             {
                 ApplicationTraceSource.TraceEvent(TraceEventType.Warning, 0,
                     "QLCalibration_Save[" + error.ToString() + "]");
@@ -724,8 +724,8 @@ namespace Bririvia.TM5
         /// <param name="leftX">左目X</param>
         /// <param name="leftY">左目Y</param>
         /// <param name="rightX">右目X</param>
-        /// <param name="reightY">右目Y</param>
-        internal void SetOnePointCalibrationBias(double leftX, double leftY, double rightX, double reightY)
+        /// <param name="rightY">右目Y</param>
+        internal void SetOnePointCalibrationBias(double leftX, double leftY, double rightX, double rightY)
         {
             // Does nothing without a calibration ID.
             if (m_calibrationID != null)
@@ -734,15 +734,15 @@ namespace Bririvia.TM5
                 // stop the other eye or the re-apply.
                 var error = QLCalibration_AddBias(m_calibrationID.Value, QLEyeType.QL_EYE_TYPE_LEFT,
                     (float)leftX, (float)leftY);
-                if (error != QLError.QL_ERROR_NO_ERROR)
+                if (error != QLError.QL_ERROR_OK)
                 {
                     ApplicationTraceSource.TraceEvent(TraceEventType.Warning, 0,
                         "QLCalibration_AddBias[" + error.ToString() + "]");
                 }
 
                 error = QLCalibration_AddBias(m_calibrationID.Value, QLEyeType.QL_EYE_TYPE_RIGHT,
-                    (float)rightX, (float)reightY);
-                if (error != QLError.QL_ERROR_NO_ERROR)
+                    (float)rightX, (float)rightY);
+                if (error != QLError.QL_ERROR_OK)
                 {
                     ApplicationTraceSource.TraceEvent(TraceEventType.Warning, 0,
                         "QLCalibration_AddBias[" + error.ToString() + "]");
@@ -750,7 +750,7 @@ namespace Bririvia.TM5
 
                 // Re-apply so that the device uses the calibration with the added bias.
                 error = QLDevice_ApplyCalibration(m_deviceID, m_calibrationID.Value);
-                if (error != QLError.QL_ERROR_NO_ERROR)
+                if (error != QLError.QL_ERROR_OK)
                 {
                     ApplicationTraceSource.TraceEvent(TraceEventType.Warning, 0,
                         "QLDevice_ApplyCalibration[" + error.ToString() + "]");

@@ -20,8 +20,6 @@ namespace Bririvia.TM5
         {
             /// <summary>成功</summary>
             QL_ERROR_OK = 0,
-            /// <summary>成功 (QL_ERROR_OK と同じ値)</summary>
-            QL_ERROR_NO_ERROR = 0,
             /// <summary>不正なデバイスID</summary>
             QL_ERROR_INVALID_DEVICE_ID = 1,
             /// <summary>不正な設定ID</summary>
