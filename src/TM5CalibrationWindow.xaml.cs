@@ -67,7 +67,7 @@ namespace Bririvia.TM5 {
 		int m_settingID = 0;
 		TM5Client m_tm5Client = null;
 		bool m_isOnePointCalibration = false;
-		bool m_isCalcuratingOnePointCalibrationBias = false;
+		bool m_isCalculatingOnePointCalibrationBias = false;
 		List<TM5Imports.QLXYPairFloat> m_onePointCalibrationLeftEyeDataList = null;
 		List<TM5Imports.QLXYPairFloat> m_onePointCalibrationRightEyeDataList = null;
 
@@ -564,9 +564,9 @@ namespace Bririvia.TM5 {
 							i = i - 1;
 						}
 						// キャンバスのサイズ変更(下側の位置を固定)し上位置を変更
-						double rightMarginY = this.CalibrationArea.Height + Canvas.GetTop(this.CalibrationArea);
+						double bottomMarginY = this.CalibrationArea.Height + Canvas.GetTop(this.CalibrationArea);
 						Canvas.SetTop(this.CalibrationArea, m_verticalPositions[i]);
-						this.CalibrationArea.Height = rightMarginY - m_verticalPositions[i];
+						this.CalibrationArea.Height = bottomMarginY - m_verticalPositions[i];
 						m_topMarginIndex = i;
 						break;
 					}
@@ -1282,7 +1282,7 @@ namespace Bririvia.TM5 {
 			} else {
 				// The flag is raised only when the target animation finishes. Samples taken while
 				// the target is still shrinking are not used.
-				if(m_isCalcuratingOnePointCalibrationBias) {
+				if(m_isCalculatingOnePointCalibrationBias) {
 					byte trackEyeSetting = TM5Settings.Current.TM5UseEye;
 					if(frameData.LeftEye.Found) {
 						m_onePointCalibrationLeftEyeDataList.Add(frameData.LeftEye.GazePoint);
@@ -1312,7 +1312,7 @@ namespace Bririvia.TM5 {
 						if(rightDone) {
 							// The flag is cleared first, so frames that arrive during the close do
 							// not compute the bias again.
-							m_isCalcuratingOnePointCalibrationBias = false;
+							m_isCalculatingOnePointCalibrationBias = false;
 
 							double leftX = 0;
 							double leftY = 0;
@@ -1586,9 +1586,9 @@ namespace Bririvia.TM5 {
 				operation = this.Dispatcher.BeginInvoke(new Action<TM5Imports.QLCalibrationTarget>((TM5Imports.QLCalibrationTarget target) => {
 					this.CalibrationUserDrivenPanel.Children.Clear();
 					var calibrationTarget = CreateUserDrivenTarget();
-					var anime = (ScaleTransform)((Ellipse)calibrationTarget.Children[0]).RenderTransform;
-					anime.ScaleX = 0.25;
-					anime.ScaleY = 0.25;
+					var scaleTransform = (ScaleTransform)calibrationTarget.Children[0].RenderTransform;
+					scaleTransform.ScaleX = 0.25;
+					scaleTransform.ScaleY = 0.25;
 					this.CalibrationUserDrivenPanel.Children.Add(calibrationTarget);
 					// Target coordinates are percentages of the panel, so 50 is the centre.
 					double x = target.x / 100.0 * this.CalibrationUserDrivenPanel.ActualWidth;
@@ -1673,11 +1673,11 @@ namespace Bririvia.TM5 {
 							// 視認できたターゲットを縮小表示
 							operation = this.Dispatcher.BeginInvoke(new Action(() => {
 								foreach(var child in this.CalibrationUserDrivenPanel.Children) {
-									var decendant = child as Grid;
-									if(decendant != null && decendant.Tag is int && (int)decendant.Tag == focusedTargetID) {
-										var anime = (ScaleTransform)((Ellipse)decendant.Children[0]).RenderTransform;
-										anime.ScaleX = 0.25;
-										anime.ScaleY = 0.25;
+									var targetGrid = child as Grid;
+									if(targetGrid != null && targetGrid.Tag is int && (int)targetGrid.Tag == focusedTargetID) {
+										var scaleTransform = (ScaleTransform)targetGrid.Children[0].RenderTransform;
+										scaleTransform.ScaleX = 0.25;
+										scaleTransform.ScaleY = 0.25;
 										break;
 									}
 								}
@@ -1716,14 +1716,14 @@ namespace Bririvia.TM5 {
 							// 校正できた注視点は非表示、できなかった注視点は元の大きさに戻す
 							operation = this.Dispatcher.BeginInvoke(new Action(() => {
 								foreach(var child in this.CalibrationUserDrivenPanel.Children) {
-									var decendant = child as Grid;
-									if(decendant != null && decendant.Tag is int && (int)decendant.Tag == focusedTargetID) {
+									var targetGrid = child as Grid;
+									if(targetGrid != null && targetGrid.Tag is int && (int)targetGrid.Tag == focusedTargetID) {
 										if(status == TM5Imports.QLCalibrationStatus.QL_CALIBRATION_STATUS_OK) {
-											decendant.Visibility = Visibility.Hidden;
+											targetGrid.Visibility = Visibility.Hidden;
 										} else {
-											var anime = (ScaleTransform)((Ellipse)decendant.Children[0]).RenderTransform;
-											anime.ScaleX = 1.0;
-											anime.ScaleY = 1.0;
+											var scaleTransform = (ScaleTransform)targetGrid.Children[0].RenderTransform;
+											scaleTransform.ScaleX = 1.0;
+											scaleTransform.ScaleY = 1.0;
 										}
 										break;
 									}
@@ -1746,11 +1746,11 @@ namespace Bririvia.TM5 {
 				// Scores are read for both eyes on every target whichever eye is used.
 				// ShowCalibrationScore picks the ones to display.
 				foreach(var target in calibrationTargets) {
-					TM5Imports.QLCalibrationScore score1 = new TM5Imports.QLCalibrationScore();
-					TM5Imports.QLCalibrationScore score2 = new TM5Imports.QLCalibrationScore();
-					TM5Imports.QLCalibration_GetScoring(calibrationID, target.targetId, TM5Imports.QLEyeType.QL_EYE_TYPE_LEFT, ref score1);
-					TM5Imports.QLCalibration_GetScoring(calibrationID, target.targetId, TM5Imports.QLEyeType.QL_EYE_TYPE_RIGHT, ref score2);
-					scoreList.Add(new Tuple<TM5Imports.QLCalibrationTarget, TM5Imports.QLCalibrationScore, TM5Imports.QLCalibrationScore>(target, score1, score2));
+					TM5Imports.QLCalibrationScore leftScore = new TM5Imports.QLCalibrationScore();
+					TM5Imports.QLCalibrationScore rightScore = new TM5Imports.QLCalibrationScore();
+					TM5Imports.QLCalibration_GetScoring(calibrationID, target.targetId, TM5Imports.QLEyeType.QL_EYE_TYPE_LEFT, ref leftScore);
+					TM5Imports.QLCalibration_GetScoring(calibrationID, target.targetId, TM5Imports.QLEyeType.QL_EYE_TYPE_RIGHT, ref rightScore);
+					scoreList.Add(new Tuple<TM5Imports.QLCalibrationTarget, TM5Imports.QLCalibrationScore, TM5Imports.QLCalibrationScore>(target, leftScore, rightScore));
 				}
 
 				// 校正を終了
@@ -1960,11 +1960,11 @@ namespace Bririvia.TM5 {
 				// 校正が正常に終了した場合は、校正点のスコアを求める
 				scoreList = new List<Tuple<TM5Imports.QLCalibrationTarget, TM5Imports.QLCalibrationScore, TM5Imports.QLCalibrationScore>>();
 				foreach(TM5Imports.QLCalibrationTarget target in calibrationTargets) {
-					TM5Imports.QLCalibrationScore score1 = new TM5Imports.QLCalibrationScore();
-					TM5Imports.QLCalibrationScore score2 = new TM5Imports.QLCalibrationScore();
-					TM5Imports.QLCalibration_GetScoring(calibrationID, target.targetId, TM5Imports.QLEyeType.QL_EYE_TYPE_LEFT, ref score1);
-					TM5Imports.QLCalibration_GetScoring(calibrationID, target.targetId, TM5Imports.QLEyeType.QL_EYE_TYPE_RIGHT, ref score2);
-					scoreList.Add(new Tuple<TM5Imports.QLCalibrationTarget, TM5Imports.QLCalibrationScore, TM5Imports.QLCalibrationScore>(target, score1, score2));
+					TM5Imports.QLCalibrationScore leftScore = new TM5Imports.QLCalibrationScore();
+					TM5Imports.QLCalibrationScore rightScore = new TM5Imports.QLCalibrationScore();
+					TM5Imports.QLCalibration_GetScoring(calibrationID, target.targetId, TM5Imports.QLEyeType.QL_EYE_TYPE_LEFT, ref leftScore);
+					TM5Imports.QLCalibration_GetScoring(calibrationID, target.targetId, TM5Imports.QLEyeType.QL_EYE_TYPE_RIGHT, ref rightScore);
+					scoreList.Add(new Tuple<TM5Imports.QLCalibrationTarget, TM5Imports.QLCalibrationScore, TM5Imports.QLCalibrationScore>(target, leftScore, rightScore));
 				}
 
 				error = TM5Imports.QLCalibration_Finalize(calibrationID);
@@ -2017,7 +2017,7 @@ namespace Bririvia.TM5 {
 			// This flag matters only in one-point mode, where UpdateFrame starts sampling once the
 			// animation ends. In the fixed run the flag is set but that branch of UpdateFrame is
 			// not reached.
-			m_isCalcuratingOnePointCalibrationBias = true;
+			m_isCalculatingOnePointCalibrationBias = true;
 		}
 
 		void ShowCalibrationScore(List<Tuple<TM5Imports.QLCalibrationTarget, TM5Imports.QLCalibrationScore, TM5Imports.QLCalibrationScore>> scoreList) {
@@ -2080,12 +2080,12 @@ namespace Bririvia.TM5 {
 		/// <summary>
 		/// Scores below 10 are cyan, below 20 lime, below 30 yellow, and 30 or more red.
 		/// </summary>
-		Brush GetScoreBrush(float scre) {
-			if(scre < 10) {
+		Brush GetScoreBrush(float score) {
+			if(score < 10) {
 				return new SolidColorBrush(Colors.Cyan);
-			} else if(scre < 20) {
+			} else if(score < 20) {
 				return new SolidColorBrush(Colors.Lime);
-			} else if(scre < 30) {
+			} else if(score < 30) {
 				return new SolidColorBrush(Colors.Yellow);
 			} else {
 				return new SolidColorBrush(Colors.Red);
