@@ -121,11 +121,11 @@ namespace Bririvia.TM5
 
                     PropertyInfo[] properties = this.GetType().GetProperties();
 
-                    foreach (var no in doc.DocumentElement.ChildNodes)
+                    foreach (var node in doc.DocumentElement.ChildNodes)
                     {
-                        if (no is XmlElement)
+                        if (node is XmlElement)
                         {
-                            XmlElement element = (XmlElement)no;
+                            XmlElement element = (XmlElement)node;
                             // Element names are matched case-sensitively against property names, so
                             // renaming a property leaves its saved value unread and the default stays.
                             PropertyInfo prop = properties.FirstOrDefault(item => string.Compare(item.Name, element.Name) == 0);
@@ -181,16 +181,16 @@ namespace Bririvia.TM5
             string path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             // The company and product names, when present, become nested folders under local
             // application data, giving a per-user path.
-            var attr = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyCompanyAttribute), false);
-            if (attr != null && attr.Length > 0)
+            var companyAttributes = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyCompanyAttribute), false);
+            if (companyAttributes != null && companyAttributes.Length > 0)
             {
-                path = Path.Combine(path, (attr[0] as AssemblyCompanyAttribute).Company);
+                path = Path.Combine(path, (companyAttributes[0] as AssemblyCompanyAttribute).Company);
             }
 
-            var attr2 = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyProductAttribute), false);
-            if (attr2 != null && attr2.Length > 0)
+            var productAttributes = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyProductAttribute), false);
+            if (productAttributes != null && productAttributes.Length > 0)
             {
-                path = Path.Combine(path, (attr2[0] as AssemblyProductAttribute).Product);
+                path = Path.Combine(path, (productAttributes[0] as AssemblyProductAttribute).Product);
             }
 
             return path;
